@@ -13,7 +13,8 @@ using System.Diagnostics;
 
 internal static class Online
 {
-	const string PatchUrl = "http://203.0.113.10:8888/patch/";
+	// SOLDEREN_SERVIDOR aponta o lançador para outro servidor de atualizações.
+	static readonly string PatchUrl = Environment.GetEnvironmentVariable("SOLDEREN_SERVIDOR") ?? "http://203.0.113.10:8888/patch/";
 	const string GameExe = "RotMG_Solderen_Game.exe";
 	const string ClientSwf = "client.swf";
 	const string ClientSwfDev = "client_dev.swf";
@@ -25,10 +26,11 @@ internal static class Online
 	[DllImport("user32.dll")] static extern IntPtr SendMessage(IntPtr h, int msg, IntPtr w, IntPtr l);
 	const int WM_SETICON = 0x80;
 
+	static readonly string LegacyDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RotMG_Solderen");
+
 	// %LOCALAPPDATA% pode apontar para uma diretoria só de leitura, onde o Flash não consegue guardar nada;
 	// por isso prefere-se uma diretoria que se consiga escrever.
 	public static string Dir = ChooseDir();
-	static readonly string LegacyDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RotMG_Solderen");
 	static string ChooseDir()
 	{
 		string dir = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "Jogo");
@@ -275,10 +277,10 @@ internal static class Online
 	// nem com o servidor comprometido.
 	public static List<Entry> FetchManifest()
 	{
-		byte[] data = Download("http://203.0.113.10:8888/patch/manifest.txt", null, 8000);
+		byte[] data = Download(PatchUrl + "manifest.txt", null, 8000);
 		// The signature file holds base64 text. It is trimmed first so that a trailing newline
 		// does not break decoding.
-		byte[] sig = Convert.FromBase64String(Encoding.ASCII.GetString(Download("http://203.0.113.10:8888/patch/manifest.sig", null, 8000)).Trim());
+		byte[] sig = Convert.FromBase64String(Encoding.ASCII.GetString(Download(PatchUrl + "manifest.sig", null, 8000)).Trim());
 		using (var rsa = RSA.Create())
 		{
 			using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("chave_publica.xml"))
