@@ -72,10 +72,9 @@ public class LancadorTestes
 	{
 		Online.Dir = Pasta();
 		string outra = new RSACryptoServiceProvider(2048).ToXmlString(true);
-		File.WriteAllText(Chave, outra);
-		Assert.Throws<Exception>(() => Online.FetchManifest());
 		Atualiza(false, outra);
 		Assert.Empty(Directory.GetFiles(Online.Dir));
+		Assert.Throws<Exception>(() => Online.FetchManifest());
 	}
 
 	[Fact]
