@@ -406,7 +406,6 @@ internal class PatchForm : Form
 			foreach (var e in missing)
 			{
 				n++;
-				var ent = e;
 				var label = "A descarregar atualização " + n + " de " + missing.Count + "...";
 				// The percentage is capped at 100. For example, 3,000,000 bytes received of
 				// 12,000,000 gives 25.
@@ -415,12 +414,12 @@ internal class PatchForm : Form
 				if (e.Kind == "launcher")
 				{
 					// Enquanto corremos a partir dele não o conseguimos escrever: renomeia-se e reabre-se a nova cópia.
-					try { Online.Fetch(ent, self + ".new", prog); File.Move(self, self + ".old"); File.Move(self + ".new", self); RestartWith = self; }
+					try { Online.Fetch(e, self + ".new", prog); File.Move(self, self + ".old"); File.Move(self + ".new", self); RestartWith = self; }
 					catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { problem = "não foi possível atualizar o lançador nesta pasta"; }
 				}
 				else
 				{
-					Online.Fetch(ent, Path.Combine(Online.Dir, e.Name), prog);
+					Online.Fetch(e, Path.Combine(Online.Dir, e.Name), prog);
 				}
 			}
 		}
