@@ -318,7 +318,7 @@ internal static class Online
 		req.Timeout = timeout;
 		req.ReadWriteTimeout = 30000;
 		req.Headers.Add("Cache-Control", "no-cache");
-		using (var resp = (HttpWebResponse)req.GetResponse())
+		using (var resp = req.GetResponse())
 		using (var stream = resp.GetResponseStream())
 		using (var ms = new MemoryStream())
 		{
