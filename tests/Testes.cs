@@ -1,8 +1,10 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -107,5 +109,23 @@ public class LancadorTestes
 		Assert.True(new FileInfo(Instalado("lancador.log")).Length > 200000);
 		Online.Log("recomeça");
 		Assert.True(new FileInfo(Instalado("lancador.log")).Length < 100);
+	}
+
+	[Fact]
+	public void SemEscritaAoLadoDoLancadorUsaOsDadosLocais()
+	{
+		string pasta = Pasta(), dados = Pasta();
+		string exe = Path.Combine(pasta, "RotMG_Solderen.exe");
+		string instalado = Path.Combine(dados, "RotMG_Solderen");
+		File.Copy(typeof(Online).Assembly.Location, exe);
+		File.WriteAllText(Path.Combine(pasta, "Jogo"), "");
+		var info = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false };
+		info.EnvironmentVariables["XDG_DATA_HOME"] = dados;
+		using (var p = Process.Start(info))
+		{
+			for (int i = 0; i < 100 && !Directory.Exists(instalado); i++) Thread.Sleep(100);
+			p.Kill();
+		}
+		Assert.True(Directory.Exists(instalado));
 	}
 }
